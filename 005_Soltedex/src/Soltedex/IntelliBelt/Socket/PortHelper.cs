@@ -39,7 +39,7 @@ namespace Soltedex.IntelliBelt.Socket
                 var psi = new ProcessStartInfo
                 {
                     FileName = "lsof",
-                    Arguments = $"-i :{port} -n -P",
+                    Arguments = $"+c 0 -i :{port} -n -P",
                     RedirectStandardOutput = true,
                     RedirectStandardError = true,
                     UseShellExecute = false,

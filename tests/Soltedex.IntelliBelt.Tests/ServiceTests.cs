@@ -136,8 +136,7 @@ namespace Soltedex.IntelliBelt.Tests
             JsonNode param = json["paramInfo"];
             Assert.Equal("V1.2", (string)param["readerVersion"]);
             Assert.Equal(45, (int)param["readerTemp"]);
-            Assert.Equal("[[1,30,30],[2,20,40]]", new JsonArray(param["antPowers"].AsArray()
-                .Select(a => (JsonNode)new JsonArray((int)a["ant"], (int)a["readPower"], (int)a["writePower"])).ToArray()).ToJsonString());
+            Assert.Equal(["1:30/30", "2:20/40"], param["antPowers"].AsArray().Select(a => $"{a["ant"]}:{a["readPower"]}/{a["writePower"]}"));
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
-using System.Threading;
 using System.Threading.Tasks;
 using TouchSocket.Core;
 
@@ -281,7 +280,7 @@ namespace TouchSocket.Sockets
 
             public async Task<IReceiverResult> SendThenResponseAsync(byte[] buffer, int millisecondsTimeout)
             {
-                var waiter = (_options.FilterFunc, new TaskCompletionSource<IReceiverResult>(TaskCreationOptions.RunContinuationsAsynchronously));
+                var waiter = (Filter: _options.FilterFunc, Result: new TaskCompletionSource<IReceiverResult>(TaskCreationOptions.RunContinuationsAsynchronously));
                 lock (_client._waiters)
                 {
                     _client._waiters.Add(waiter);
@@ -289,7 +288,7 @@ namespace TouchSocket.Sockets
                 try
                 {
                     await _client.SendAsync(buffer);
-                    return await waiter.Item2.Task.WaitAsync(TimeSpan.FromMilliseconds(millisecondsTimeout));
+                    return await waiter.Result.Task.WaitAsync(TimeSpan.FromMilliseconds(millisecondsTimeout));
                 }
                 finally
                 {

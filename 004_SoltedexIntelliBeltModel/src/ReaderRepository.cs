@@ -38,12 +38,8 @@ namespace Soltedex.IntelliBelt.Model
         [JsonPropertyName("readerTemp")]
         public int readerTemp { get; set; }
 
-        /// <summary>
-        /// This is a field, not a property, so System.Text.Json skips it unless the serializer
-        /// options enable IncludeFields; without that, "antPowers" is neither written nor read.
-        /// </summary>
         [JsonPropertyName("antPowers")]
-        public List<AntPowerInfo> antPowers = new List<AntPowerInfo>();
+        public List<AntPowerInfo> antPowers { get; set; } = new List<AntPowerInfo>();
     }
 
     public class AntPowerInfo

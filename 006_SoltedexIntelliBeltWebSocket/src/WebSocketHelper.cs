@@ -37,12 +37,12 @@ namespace Soltedex.IntelliBelt.WebSocket
                 {
                     var ip = socket.ConnectionInfo;
                     _logger.Info("WebSocket Open!");
-                    _sockets.Add(socket);
+                    lock (_sockets) _sockets.Add(socket);
                 };
                 socket.OnClose = () =>  //当浏览器与服务端 断开连接后
                 {
                     _logger.Info("WebSocket Close!");
-                    _sockets.Remove(socket);
+                    lock (_sockets) _sockets.Remove(socket);
                 };
                 socket.OnMessage = message =>  //接收浏览器消息
                 {
@@ -59,7 +59,10 @@ namespace Soltedex.IntelliBelt.WebSocket
         {
             try
             {
-                foreach (var socket in _sockets)
+                // 浏览器的接入与断开在别的线程上，推送遍历连接集合的快照
+                IWebSocketConnection[] sockets;
+                lock (_sockets) sockets = _sockets.ToArray();
+                foreach (var socket in sockets)
                 {
                     socket.Send(msg);
                     _logger.Info("WebSocket推送信息:" + msg);

@@ -31,7 +31,7 @@ namespace TouchSocket.Core
     }
 
     /// <summary>
-    /// Filter 的结果：Cache 保留本次调用起的全部字节等待后续数据，Success 交出一个请求
+    /// Filter 的结果：Cache 保留读取器 BytesRead 起的字节等待后续数据，Success 交出一个请求
     /// </summary>
     public enum FilterResult
     {
@@ -184,13 +184,14 @@ namespace TouchSocket.Core
             {
                 var reader = new BytesReader(unread);
                 TRequest request = default;
-                if (Filter(ref reader, beCached, ref request) != FilterResult.Success)
+                var result = Filter(ref reader, beCached, ref request);
+                unread = unread[(int)reader.BytesRead..];
+                beCached &= reader.BytesRead == 0;
+                if (result != FilterResult.Success)
                 {
                     break;
                 }
                 requests.Add(request);
-                unread = unread[(int)reader.BytesRead..];
-                beCached = false;
             }
             // 缓存时间取缓存中最早字节到达的时间
             if (unread.Length > 0 && !beCached)

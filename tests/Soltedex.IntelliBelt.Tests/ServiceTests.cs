@@ -21,7 +21,8 @@ namespace Soltedex.IntelliBelt.Tests
 
         private string Command(int identCode, string clientId, string content = null)
         {
-            return JsonSerializer.Serialize(new { clientId, terminalAddr = "00FF", identCode, objType = 1, content });
+            var readerParam = new { antPowers = new[] { new { ant = 3, readPower = 0, writePower = 0 } } };
+            return JsonSerializer.Serialize(new { clientId, terminalAddr = "00FF", identCode, objType = 1, content, readerParam });
         }
 
         [Fact]
@@ -72,7 +73,9 @@ namespace Soltedex.IntelliBelt.Tests
             {
                 terminal.Send(status[..5]);
                 Thread.Sleep(200);
-                terminal.Send(status[5..]);
+                terminal.Send(status[5..9]);
+                Thread.Sleep(200);
+                terminal.Send(status[9..]);
                 Assert.Equal(StatusAck, terminal.ReceiveFrame());
                 terminal.Send([.. status, .. status]);
                 Assert.Equal(StatusAck, terminal.ReceiveFrame());
@@ -102,13 +105,21 @@ namespace Soltedex.IntelliBelt.Tests
             browser.Send(Command(50, _service.TerminalCode, "AA550142"));
             Assert.Equal(Terminal.Frame(0x32, 0x01, 0xAA, 0x55, 0x01, 0x42), terminal.ReceiveFrame());
             terminal.Send(Terminal.Frame(0x32, 0x01, 0xAA, 0x55, 0x01, 0x42, 0x00));
-            Assert.Equal("成功", (string)browser.Receive(50)["content"]);
+            JsonNode json = browser.Receive(50);
+            Assert.Equal("成功", (string)json["content"]);
+            Assert.Equal(3, (int)json["paramInfo"]["antPowers"][0]["ant"]);
+
+            // A non-zero result byte comes back as 失败.
+            browser.Send(Command(50, _service.TerminalCode, "AA550142"));
+            terminal.ReceiveFrame();
+            terminal.Send(Terminal.Frame(0x32, 0x01, 0xAA, 0x55, 0x01, 0x42, 0x01));
+            Assert.Equal("失败", (string)browser.Receive(50)["content"]);
 
             // A query reply comes back as hex with the parsed value.
             browser.Send(Command(50, _service.TerminalCode, "AA55009090"));
             terminal.ReceiveFrame();
             terminal.Send(Terminal.Frame(0x32, 0x01, 0xAA, 0x55, 0x01, 0x90, 0x00, 0x2D));
-            JsonNode json = browser.Receive(50);
+            json = browser.Receive(50);
             Assert.Equal("AA550190002D", (string)json["content"]);
             Assert.Equal(45, (int)json["paramInfo"]["readerTemp"]);
 
@@ -142,6 +153,7 @@ namespace Soltedex.IntelliBelt.Tests
         [Fact]
         public void PortHelper_FindsTheServiceOnItsPortAndFreePorts()
         {
+            Assert.True(PortHelper.IsIntelLocalPort(_service.WebSocketPort));
             using var terminal = new Terminal(_service);
             Assert.True(PortHelper.IsIntelLocalPort(_service.TcpPort));
             Assert.Contains(PortHelper.GetProcessByPort(_service.TcpPort), p => p.Pid == _service.Process.Id);

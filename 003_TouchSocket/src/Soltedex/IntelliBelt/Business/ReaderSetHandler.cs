@@ -68,13 +68,8 @@ namespace Soltedex.IntelliBelt.Business
              };
                 if (setByteLists.Contains(requestInfo.body[3]))
                 {
-                    // Only a success byte changes content; on any other value content keeps the
-                    // hex string that was sent.
-                    if (requestInfo.body[4] == 0x00)
-                    {
-                        _logger.Info(objTypeStr + "设置：" + (requestInfo.body[4] == 0x00 ? "成功" : "失败"));
-                        readerCommand.content = (requestInfo.body[4] == 0x00 ? "成功" : "失败");
-                    }
+                    _logger.Info(objTypeStr + "设置：" + (requestInfo.body[4] == 0x00 ? "成功" : "失败"));
+                    readerCommand.content = (requestInfo.body[4] == 0x00 ? "成功" : "失败");
                 }
                 else
                 {

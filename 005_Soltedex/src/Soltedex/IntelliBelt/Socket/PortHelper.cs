@@ -150,12 +150,12 @@ namespace Soltedex.IntelliBelt.Socket
                 foreach (var line in output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Skip(4))
                 {
                     var parts = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                    if (parts.Length < 5) continue;
+                    if (parts.Length < 4) continue;
 
                     var localAddrPort = parts[1];
                     var remoteAddrPort = parts[2];
-                    // UDP rows have no state column, so a 5-column row is labelled LISTEN.
-                    var state = parts.Length == 5 ? "LISTEN" : parts[3];
+                    // UDP rows have no state column, so a 4-column row is labelled LISTEN.
+                    var state = parts.Length == 4 ? "LISTEN" : parts[3];
                     var pidStr = parts[^1];
 
                     if (!int.TryParse(pidStr, out var pid)) continue;
@@ -234,7 +234,7 @@ namespace Soltedex.IntelliBelt.Socket
             var list = GetProcessByPort(port);
             return list.Any(info => info.ProcessName.Contains("Soltedex.Intel", StringComparison.OrdinalIgnoreCase) &&
                                     IsLocalAddress(info.LocalAddress) &&
-                                    IsLocalAddress(info.RemoteAddress));
+                                    (info.RemoteAddress == "-" || IsLocalAddress(info.RemoteAddress)));
         }
 
         private static bool IsLocalAddress(string address)

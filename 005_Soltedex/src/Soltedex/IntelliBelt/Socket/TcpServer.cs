@@ -105,9 +105,9 @@ namespace Soltedex.IntelliBelt.Socket
                     }
                 });
                 var t = _waitClinet.SendThenResponseAsync(buffer, 5000);
-                // Blocks the calling thread on Result; if no reply arrives within 5000 ms the
-                // failure surfaces here as an exception.
-                var _requestInfo = t.Result.RequestInfo;
+                // Awaits the reply; if none arrives within 5000 ms the failure surfaces here as an
+                // exception.
+                var _requestInfo = (await t).RequestInfo;
                 // Direct cast; a response whose RequestInfo is not BufferRequestInfo throws
                 // InvalidCastException.
                 var _bufferRequestInfo = (BufferRequestInfo)_requestInfo;

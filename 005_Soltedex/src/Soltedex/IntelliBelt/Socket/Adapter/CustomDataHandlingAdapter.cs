@@ -27,18 +27,19 @@ namespace Soltedex.IntelliBelt.Socket.Adapter
             this.CacheTimeout = TimeSpan.FromMilliseconds(5000);
             try
             {
-                // Fewer than 5 bytes cannot hold the header fields; BytesRead 0 leaves the whole
-                // buffer cached until more data arrives or the 5000 ms cache timeout drops it.
-                if (reader.BytesRemaining < 5)//不满足命令头与终端的解析大小
+                // A frame is the 8-byte header, contentLen body bytes (header byte 7), the check byte
+                // and the tail; until all of it is here, BytesRead 0 leaves the whole buffer cached
+                // until more data arrives or the 5000 ms cache timeout drops it.
+                if (reader.BytesRemaining < 8 || reader.BytesRemaining < reader.GetSpan(8)[7] + 10)//不满足命令头与终端的解析大小
                 {
                     reader.BytesRead = 0;
                     return FilterResult.Cache;
                 }
                 else
                 {
-                    // This copies the whole buffered sequence, so the log and the stored buffer
-                    // can include bytes past this frame's tail.
-                    var _bufferData = reader.Sequence.ToArray();
+                    // This copies the buffered sequence from this frame on, so the log can include
+                    // bytes past this frame's tail; the stored buffer keeps this frame alone.
+                    var _bufferData = reader.Sequence.Slice(reader.BytesRead).ToArray();
                     _logger.Info("收到终端指令:" + _stringChange.bytesToHexStr(_bufferData, _bufferData.Length));
                     var _header = reader.GetSpan(1).ToArray()[0];
                     reader.Advance(1);
@@ -83,8 +84,8 @@ namespace Soltedex.IntelliBelt.Socket.Adapter
                     if(_checkSumByte != _tempCheckBit)
                     {
                         _logger.Info("指令校验失败:" + _stringChange.bytesToHexStr(_bufferData, _bufferData.Length));
-                        // A failed checksum returns Cache, so the same bytes are parsed again on
-                        // the next call rather than being skipped.
+                        // A failed checksum returns Cache with the frame read, so it is dropped and
+                        // the bytes after it wait for the next call.
                         return FilterResult.Cache;
                     }
                     request = new BufferRequestInfo
@@ -100,7 +101,7 @@ namespace Soltedex.IntelliBelt.Socket.Adapter
                         body = _body,
                         checkBit = _tempCheckBit,
                         tail = _tail,
-                        buffer = new ByteBlock(_bufferData)
+                        buffer = new ByteBlock(_bufferData[..(_contentLen + 10)])
                     };
                     return FilterResult.Success;
                 }

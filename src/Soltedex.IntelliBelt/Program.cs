@@ -49,7 +49,7 @@ namespace Soltedex.IntelliBelt
                 JObject jsonObject = JObject.Parse(msg);
                 // If msg is JSON "null", Deserialize returns null and this line throws; only codes
                 // 50 and 112 are acted on, all others are ignored.
-                if (readerCommand.identCode == 50)
+                if (readerCommand.identCode == (int)ReaderCommandidentCodeEnum.参数设置)
                 {
                     ReaderSetHandler readerSetHandler = ServiceProvider.GetService<ReaderSetHandler>();
                     //向读卡器发送设置信息
@@ -57,8 +57,8 @@ namespace Soltedex.IntelliBelt
                 }
                 else if (readerCommand.identCode == 112)
                 {
-                    ReaderBufferHandler readerLabelHandler = ServiceProvider.GetService<ReaderBufferHandler>();
-                    readerLabelHandler.GetReaderParams(readerCommand);
+                    ReaderBufferHandler readerBufferHandler = ServiceProvider.GetService<ReaderBufferHandler>();
+                    readerBufferHandler.GetReaderParams(readerCommand);
                 }
             };
             _server.ReceivedBufferRequestInfoEvent += (client, requestInfo) =>
@@ -68,7 +68,7 @@ namespace Soltedex.IntelliBelt
                  // with no reply.
                  switch (requestInfo.identCode)
                  {
-                     case 50:
+                     case (int)ReaderCommandidentCodeEnum.参数设置:
                          _business = ServiceProvider.GetService<ReaderSetHandler>();
                          break;
                      case 48:

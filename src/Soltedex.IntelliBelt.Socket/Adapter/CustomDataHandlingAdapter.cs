@@ -76,11 +76,11 @@ namespace Soltedex.IntelliBelt.Socket.Adapter
 
                     //根据检验位_tempCheckBit进行校验 
                     //校验数据长度
-                    var _tempCheckDataLen= new byte[_contentLen + 8];
+                    var _tempCheckData= new byte[_contentLen + 8];
                     // The checksum covers the first contentLen + 8 bytes, i.e. everything before
                     // the check byte; with contentLen 3 that is 11 bytes.
-                    Array.Copy(_bufferData, 0, _tempCheckDataLen, 0, _tempCheckDataLen.Length);
-                    var _checkSumByte = _stringChange.CalculateChecksum(_tempCheckDataLen);
+                    Array.Copy(_bufferData, 0, _tempCheckData, 0, _tempCheckData.Length);
+                    var _checkSumByte = _stringChange.CalculateChecksum(_tempCheckData);
                     if(_checkSumByte != _tempCheckBit)
                     {
                         _logger.Info("指令校验失败:" + _stringChange.bytesToHexStr(_bufferData, _bufferData.Length));

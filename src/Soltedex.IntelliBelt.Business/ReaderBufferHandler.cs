@@ -68,8 +68,7 @@ namespace Soltedex.IntelliBelt.Business
                 // the remaining ones.
                 getParamsLists.ForEach(x =>
                 {
-                    var task = GetReaderParam(readerCommand.clientId, terminalAddrBytes, objType, x);
-                    var requestInfo = task.Result;
+                    var requestInfo = GetReaderParam(readerCommand.clientId, terminalAddrBytes, objType, x).Result;
                     // Replies of three bytes or fewer are skipped, because the reply code is read
                     // from index 3.
                     if (requestInfo.body.Length > 3)
@@ -148,7 +147,7 @@ namespace Soltedex.IntelliBelt.Business
         public void ReaderPowerAnalysis(BufferRequestInfo requestInfo, ref ReaderCommand readerCommand)
         {
             // body[2] is used as the byte count of the power data, which starts at offset 5.
-            int antPowerCount = Convert.ToInt32(requestInfo.body[2]);
+            int antPowerCount = requestInfo.body[2];
             byte[] countBytes = requestInfo.body.Skip(5).Take(antPowerCount).ToArray();
             readerCommand.paramInfo.antPowers = new List<AntPowerInfo>();
             // Each antenna takes 5 bytes: antenna number, then read and write power as big-endian

@@ -56,8 +56,7 @@ namespace Soltedex.IntelliBelt.Socket
                     // checksum-valid frames raise the event.
                     if (e.RequestInfo is BufferRequestInfo buffer)
                     {
-                        var _text = $"{client.Id}链接收到终端:{buffer.terminalAddr}指令====>>>>ContentLen:{buffer.contentLen};Content:{buffer.content};";
-                        _logger.Info(_text);
+                        _logger.Info($"{client.Id}链接收到终端:{buffer.terminalAddr}指令====>>>>ContentLen:{buffer.contentLen};Content:{buffer.content};");
                         ReceivedBufferRequestInfoEvent?.Invoke(client,buffer);
                     }
                     return EasyTask.CompletedTask;
@@ -104,14 +103,10 @@ namespace Soltedex.IntelliBelt.Socket
                         return true;
                     }
                 });
-                var t = _waitClinet.SendThenResponseAsync(buffer, 5000);
                 // Awaits the reply; if none arrives within 5000 ms the failure surfaces here as an
-                // exception.
-                var _requestInfo = (await t).RequestInfo;
-                // Direct cast; a response whose RequestInfo is not BufferRequestInfo throws
-                // InvalidCastException.
-                var _bufferRequestInfo = (BufferRequestInfo)_requestInfo;
-                return _bufferRequestInfo;
+                // exception. Direct cast; a response whose RequestInfo is not BufferRequestInfo
+                // throws InvalidCastException.
+                return (BufferRequestInfo)(await _waitClinet.SendThenResponseAsync(buffer, 5000)).RequestInfo;
             }
             // An unknown clientId yields an empty object with default fields rather than null, so
             // callers cannot tell it from a real reply by a null check.

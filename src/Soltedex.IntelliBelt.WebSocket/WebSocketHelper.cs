@@ -21,7 +21,7 @@ namespace Soltedex.IntelliBelt.WebSocket
         public WebSocketHelper(SerilogHelper serilogHelper, List<IWebSocketConnection> sockets)
         {
             _logger = serilogHelper;
-            _sockets = sockets; ;
+            _sockets = sockets;
         }
 
         /// <summary>

@@ -1,7 +1,6 @@
 using Fleck;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Newtonsoft.Json.Linq;
 using Soltedex.IntelliBelt.Business;
 using Soltedex.IntelliBelt.Business.@base;
 using Soltedex.IntelliBelt.Config;
@@ -46,7 +45,6 @@ namespace Soltedex.IntelliBelt
                 // Malformed JSON throws here, inside the event callback, before any handler is
                 // reached.
                 ReaderCommand? readerCommand = JsonSerializer.Deserialize<ReaderCommand>(msg);//json转换
-                JObject jsonObject = JObject.Parse(msg);
                 // If msg is JSON "null", Deserialize returns null and this line throws; only codes
                 // 50 and 112 are acted on, all others are ignored.
                 if (readerCommand.identCode == (int)ReaderCommandidentCodeEnum.参数设置)
